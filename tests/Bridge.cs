@@ -21,12 +21,17 @@ namespace VelbeTia.Tests
         readonly StringWriter output = new StringWriter();
         readonly TextReader oldIn = Console.In;
         readonly TextWriter oldOut = Console.Out;
+        readonly string[] settings;
         int seen;
         public readonly MainForm Form;
 
-        public Bridge(string url)
+        // settings: "key=value" set in config.txt for this form, and cleared after it.
+        public Bridge(string url, params string[] settings)
         {
             Directory.CreateDirectory(App.DataDir);
+            this.settings = settings;
+            foreach (string kv in settings)
+                Config.Load().Set(kv.Split('=')[0], kv.Substring(kv.IndexOf('=') + 1));
             Console.SetIn(page);
             Console.SetOut(output);
             Form = new MainForm(Config.Load(), url, false);
@@ -59,6 +64,7 @@ namespace VelbeTia.Tests
             Form.Dispose();
             Console.SetIn(oldIn);
             Console.SetOut(oldOut);
+            foreach (string kv in settings) Config.Load().Set(kv.Split('=')[0], "");
         }
     }
 }

@@ -14,7 +14,7 @@ namespace VelbeTia.Tests
             {
                 string a = b.Say("{\"t\":\"hello\"}", "\"t\":\"hello\"");
                 Assert.Contains("\"version\":\"1.1.1\"", a);
-                Assert.Contains("\"printer\":", a);
+                Assert.Contains("\"printer\":\"EPSON-SL-D1000\"", a);
             }
         }
 
