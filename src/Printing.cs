@@ -1,24 +1,13 @@
 using System;
 using System.IO;
 using System.Text;
-using System.Web;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Printing;
-using System.Net.Sockets;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Windows.Forms;
 using System.Globalization;
 using System.Linq;
-using System.Web.Script.Serialization;
-using System.ComponentModel;
-using System.Media;
-using System.Drawing.Imaging;
-using System.Drawing.Text;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
 
 namespace VelbeTia {
     static class Printing {
