@@ -124,7 +124,7 @@ namespace VelbeTia
 
             await core.AddScriptToExecuteOnDocumentCreatedAsync(App.Resource("LP.shim.js"));
 
-            App.Log("abriu " + siteUrl + " · WebView2 " + env.BrowserVersionString + " · VelbeTia 1.1.1");
+            App.Log("abriu " + siteUrl + " · WebView2 " + env.BrowserVersionString + " · VelbeTia " + App.Version);
             core.Navigate(siteUrl);
         }
 
@@ -185,7 +185,7 @@ namespace VelbeTia
                 case "hello":
                     Send(new Dictionary<string, object>
                     {
-                        { "t", "hello" }, { "app", "VelbeTia Windows" }, { "version", "1.1.1" },
+                        { "t", "hello" }, { "app", "VelbeTia Windows" }, { "version", App.Version },
                         { "printer", Printer("") ?? "" }
                     });
                     break;

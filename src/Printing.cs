@@ -297,7 +297,7 @@ namespace VelbeTia {
                 r.Plain = mt == 1 || (r.Media != null && PlainName(r.Media));
             }
             if ((f & DM_PRINTQUALITY) != 0) {
-                int q = I16(dm, 90);
+                int q = I16(dm, OFS_QUALITY);
                 r.Quality = q == -1 ? "Rascunho"
                     : q == -2 ? "Baixa"
                     : q == -3 ? "Média"
@@ -312,7 +312,7 @@ namespace VelbeTia {
         public static byte[] Tweak(byte[] dm, int quality, int color, int media) {
             byte[] r = (byte[])dm.Clone();
             int f = I32(r, OFS_FIELDS);
-            if (quality != 0) { f |= DM_PRINTQUALITY; Array.Copy(BitConverter.GetBytes((short)quality), 0, r, 90, 2); }
+            if (quality != 0) { f |= DM_PRINTQUALITY; Array.Copy(BitConverter.GetBytes((short)quality), 0, r, OFS_QUALITY, 2); }
             if (color != 0) { f |= DM_COLOR; Array.Copy(BitConverter.GetBytes((short)color), 0, r, OFS_COLOR, 2); }
             if (media != 0) { f |= DM_MEDIATYPE; Array.Copy(BitConverter.GetBytes(media), 0, r, OFS_MEDIA, 4); }
             Array.Copy(BitConverter.GetBytes(f), 0, r, OFS_FIELDS, 4);
@@ -365,7 +365,7 @@ namespace VelbeTia {
                     fields &= ~(DM_PAPERLENGTH | DM_PAPERWIDTH | DM_FORMNAME);
                     fields |= DM_PAPERSIZE | DM_ORIENTATION | DM_COPIES;
                     // Retrato (DMORIENT_PORTRAIT = 1) e uma cópia.
-                    Marshal.WriteInt16(pDm, OFS_ORIENT, (short)1);
+                    Marshal.WriteInt16(pDm, OFS_ORIENT, 1);
                     Marshal.WriteInt16(pDm, OFS_COPIES, 1);
                     if (chosen.Custom) {
                         fields |= DM_PAPERLENGTH | DM_PAPERWIDTH;

@@ -132,7 +132,7 @@ namespace VelbeTia
             bX.DialogResult = DialogResult.Cancel;
             AcceptButton = bSave; CancelButton = bX;
 
-            AddLabel("VelbeTia para Windows 1.1.1 · Ctrl+Shift+P abre esta tela · F11 tela cheia",
+            AddLabel("VelbeTia para Windows " + App.Version + " · Ctrl+Shift+P abre esta tela · F11 tela cheia",
                 16, 626).ForeColor = Color.Gray;
 
             LoadPapers();
