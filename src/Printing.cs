@@ -115,7 +115,7 @@ namespace VelbeTia {
                 double tol = named && !roll ? 6.0 : Tol;
                 double score;
                 if (same <= tol) score = same;
-                else if (swap <= tol && (named || roll == false)) score = 50 + swap;
+                else if (swap <= tol && (named || !roll)) score = 50 + swap;
                 else continue;
                 if (named) score -= 5;          // desempata por prefixo
                 if (Borderless(p.Name)) score -= 10;  // prefere papel sem margens

@@ -128,9 +128,9 @@ namespace VelbeTia
             };
             Button bSave = AddButton("Salvar", 448, 588, 94);
             bSave.Click += (s, e) => Save();
-            Button bX = AddButton("Cancelar", 550, 588, 94);
-            bX.DialogResult = DialogResult.Cancel;
-            AcceptButton = bSave; CancelButton = bX;
+            Button bCancel = AddButton("Cancelar", 550, 588, 94);
+            bCancel.DialogResult = DialogResult.Cancel;
+            AcceptButton = bSave; CancelButton = bCancel;
 
             AddLabel("VelbeTia para Windows " + App.Version + " · Ctrl+Shift+P abre esta tela · F11 tela cheia",
                 16, 626).ForeColor = Color.Gray;

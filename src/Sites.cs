@@ -57,11 +57,11 @@ namespace VelbeTia
         public static bool Allowed(Uri u, string siteUrl)
         {
             if (u.Scheme == "about") return true;
-            Uri sb; Uri.TryCreate(siteUrl, UriKind.Absolute, out sb);
+            Uri siteUri; Uri.TryCreate(siteUrl, UriKind.Absolute, out siteUri);
             string h = u.Host.ToLowerInvariant();
-            if (sb != null && Local(sb.Host) && Local(h)) return true;
+            if (siteUri != null && Local(siteUri.Host) && Local(h)) return true;
             if (u.Scheme != "https") return false;
-            if (sb != null && h == sb.Host.ToLowerInvariant()) return true;
+            if (siteUri != null && h == siteUri.Host.ToLowerInvariant()) return true;
             if (h == "velbetia.example" || h.EndsWith(".velbetia.example")) return true;
             return h.StartsWith("velbetia-") && h.EndsWith(".netlify.app");
         }
